@@ -84,6 +84,7 @@ namespace TozoDestructo.Tests
         public void OnLoadRegistersTheItemAsACopyOfTheTeaTable()
         {
             var teaTable = Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), new GameObject("Thrown"));
+            teaTable.dropPrefab = new GameObject("Drop");
             LoadMod(ModFiles, Throwable("Snowball", null, new GameObject("Snowball")), teaTable);
 
             var (item, metadata) = _context.Items[TozoMod.ItemId];
@@ -142,6 +143,7 @@ namespace TozoDestructo.Tests
             Assert.NotNull(GameObject.Find("Tozo_1"));
             for (int frame = 0; frame < 200 && players.All(p => p.alive); frame++)
             {
+                Assert.NotNull(GameObject.Find("Tozo_1"));
                 MonoBehaviour.RunFrame(0.1f);
             }
 
