@@ -12,7 +12,6 @@ namespace TozoDestructo
             return new Material(Shader.Find("Unlit/Transparent")) { name = "Tozo", mainTexture = texture };
         }
 
-        // A quad of the given size showing TozoMod.Material.
         public static GameObject CreateQuad(Transform parent, float size, string name)
         {
             var quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
