@@ -127,7 +127,7 @@ namespace TozoDestructo.Tests
         [Fact]
         public void AThrowSummonsTozoWhoChasesAnOpponentAndExplodes()
         {
-            var context = LoadMod(ModFiles, Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), null));
+            var context = LoadModWithATeaTable();
             var players = GameSingleton.Instance.players;
             players.Add(new Player { id = 1, position = new Vector3(0f, 0f, 0f) });
             players.Add(new Player { id = 2, position = new Vector3(40f, 0f, 0f) });
@@ -154,7 +154,7 @@ namespace TozoDestructo.Tests
         [Fact]
         public void ClientViewsFollowTheServersStatesAndBob()
         {
-            LoadMod(ModFiles, Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), null));
+            LoadModWithATeaTable();
             Network.SendSpawn(1, new Vector3(0f, 0f, 0f), 0f);
             var view = GameObject.Find("Tozo_1");
             var body = view.GetComponentInChildren<Renderer>(true).transform.parent;
@@ -183,7 +183,7 @@ namespace TozoDestructo.Tests
         [Fact]
         public void ARoundChangeClearsTheServersTozosAndTheClientsViews()
         {
-            var context = LoadMod(ModFiles, Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), null));
+            var context = LoadModWithATeaTable();
             GameSingleton.Instance.players.Add(new Player { id = 1 });
             GameSingleton.Instance.players.Add(new Player { id = 2, position = new Vector3(0f, 0f, 40f) });
 
@@ -201,7 +201,7 @@ namespace TozoDestructo.Tests
         [Fact]
         public void OnUnloadUnsubscribesDestroysAndClears()
         {
-            var context = LoadMod(ModFiles, Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), null));
+            var context = LoadModWithATeaTable();
             var made = new UnityEngine.Object[] { GameObject.Find("TozoDestructo_Driver"), GameObject.Find("TozoPedestal"), TozoMod.Material, TozoMod.Texture };
 
             context.Plugin.OnUnload();
@@ -245,6 +245,11 @@ namespace TozoDestructo.Tests
             GameSingleton.Instance.gameDesignData.itemList = items.ToList();
             string folder = Install("Mods/Tozo" + Guid.NewGuid().ToString("N"), files);
             return _context = LocalModProvider.LoadMod(new DiscoveredMod { Folder = folder });
+        }
+
+        private ModContext LoadModWithATeaTable()
+        {
+            return LoadMod(ModFiles, Throwable("Tea Table", new GameObject("TeaTable").AddComponent<TeaTable>(), null));
         }
 
         private string LoadedBase(params Item[] items)
