@@ -17,6 +17,7 @@ namespace TozoDestructo
 
         private GameObject _templateHolder;
         private GameObject _driver;
+        private Sprite _icon;
 
         public void OnLoad(IModContext context)
         {
@@ -90,6 +91,11 @@ namespace TozoDestructo
             {
                 UnityEngine.Object.Destroy(Texture);
             }
+            if (_icon)
+            {
+                UnityEngine.Object.Destroy(_icon.texture);
+                UnityEngine.Object.Destroy(_icon);
+            }
 
             TozoItem = null;
             Context = null;
@@ -142,10 +148,10 @@ namespace TozoDestructo
             context.RegisterItem(ItemId, cfg, metadata);
 
             // Also set the icon directly on the item.
-            var icon = LoadSprite(Path.Combine(context.InstallPath, "item_icon.png"));
-            if (icon != null)
+            _icon = LoadSprite(Path.Combine(context.InstallPath, "item_icon.png"));
+            if (_icon != null)
             {
-                cfg.icon = icon;
+                cfg.icon = _icon;
             }
 
             // Stays null whenever registration returned early.
