@@ -47,10 +47,10 @@ namespace TozoDestructo
             try
             {
                 ModRoot = Path.Combine(Paths.CachePath, "TozoDestructo");
-                System.IO.Directory.CreateDirectory(ModRoot);
+                Directory.CreateDirectory(ModRoot);
 
                 // Remove anything that is neither a known mod file nor the plugin itself.
-                foreach (var stale in System.IO.Directory.GetFiles(ModRoot, "*", SearchOption.AllDirectories))
+                foreach (var stale in Directory.GetFiles(ModRoot, "*", SearchOption.AllDirectories))
                 {
                     var name = Path.GetFileName(stale);
                     if (!ModFiles.Contains(name, StringComparer.OrdinalIgnoreCase) && !name.Equals(DllName, StringComparison.OrdinalIgnoreCase))
