@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using AGD.ModAPI;
 using Items;
@@ -177,7 +178,7 @@ namespace TozoDestructo
 
             string firstDeployable = null;
             string firstThrowable = null;
-            var seen = new System.Collections.Generic.List<string>();
+            var seen = new List<string>();
 
             foreach (var item in design.itemList)
             {
