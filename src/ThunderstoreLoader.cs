@@ -16,7 +16,7 @@ namespace TozoDestructo
     [BepInPlugin("tozodestructo.loader", "TozoDestructo Loader", "1.0.1")]
     public class ThunderstoreLoader : BaseUnityPlugin
     {
-        // Mod data files to sync, keyed by file name.
+        // Mod data files to sync, by file name.
         public static readonly string[] ModFiles = { "mod.json", "tozo.png", "item_icon.png" };
 
         // The compiled plugin we ship. We sync it into the cache folder too.
